@@ -137,7 +137,7 @@ namespace Blendamed
             bool searchFlag = m_worker != null;
             cbPort.IsEnabled = !searchFlag;
             cbSpeed.IsEnabled = !searchFlag;
-            bFindSpeed.IsEnabled = !searchFlag;
+            bFindSpeed.IsEnabled = !searchFlag || m_searchingFlag;
             bFindSpeed.Content = m_searchingFlag ? "Остановить" : "Определить";
             bRead.IsEnabled = !searchFlag;
             bWrite.IsEnabled = !searchFlag;
