@@ -121,9 +121,9 @@ namespace Blendamed
             try
             {
                 Properties.Settings.Default.Port = cbPort.SelectedItem.ToString();
-                int y = 19200;
-                int.TryParse(cbSpeed.SelectedItem.ToString(), out y);
-                Properties.Settings.Default.Speed = y;
+                int speed = 19200;
+                int.TryParse(cbSpeed.SelectedItem.ToString(), out speed);
+                Properties.Settings.Default.Speed = speed;
                 Properties.Settings.Default.DataBitsSettings = Properties.Settings.Default.DataBitsSettings;
                 Properties.Settings.Default.Save();
             }
@@ -151,11 +151,11 @@ namespace Blendamed
                 saveSettings();
 
                 var speeds = new List<int>(m_availableSpeeds);
-                int y = -1;
-                if (int.TryParse(cbSpeed.Text, out y))
+                int speed = -1;
+                if (int.TryParse(cbSpeed.Text, out speed))
                 {
-                    speeds.Remove(y);
-                    speeds.Insert(0, y);
+                    speeds.Remove(speed);
+                    speeds.Insert(0, speed);
                 }
 
                 if (speeds.Count > 0)
@@ -221,8 +221,8 @@ namespace Blendamed
 
                     writeToPort(port, "set");
 
-                    int m = 100;
-                    while (m-- > 0)
+                    int linesLeft = 100;
+                    while (linesLeft-- > 0)
                     {
                         if (worker.CancellationPending)
                         {
@@ -386,8 +386,8 @@ namespace Blendamed
             m_worker = new BackgroundWorker();
             m_worker.DoWork += writerWorkerJob;
             m_worker.RunWorkerCompleted += writeCompleted;
-            int c;
-            if (!int.TryParse(cbSpeed.Text, out c))
+            int comSpeed;
+            if (!int.TryParse(cbSpeed.Text, out comSpeed))
             {
                 m_worker = null;
                 MessageBox.Show("Выберите скорость COM-порта");
@@ -396,7 +396,7 @@ namespace Blendamed
 
             var task = new WriteWorkerTask();
             task.PortName = cbPort.Text;
-            task.Speed = c;
+            task.Speed = comSpeed;
             task.commands.Add("SET BT AUTH * " + tbPin.Text);
             task.commands.Add("SET CONTROL BAUD " + speed.ToString() + "," + Properties.Settings.Default.DataBitsSettings);
             task.NewBtSpeed = speed;
