@@ -134,13 +134,13 @@ namespace Blendamed
 
         void updateVisuals()
         {
-            bool searchFlag = m_worker != null;
-            cbPort.IsEnabled = !searchFlag;
-            cbSpeed.IsEnabled = !searchFlag;
-            bFindSpeed.IsEnabled = !searchFlag || m_searchingFlag;
+            bool workerRunning = m_worker != null;
+            cbPort.IsEnabled = !workerRunning;
+            cbSpeed.IsEnabled = !workerRunning;
+            bFindSpeed.IsEnabled = !workerRunning || m_searchingFlag;
             bFindSpeed.Content = m_searchingFlag ? "Остановить" : "Определить";
-            bRead.IsEnabled = !searchFlag;
-            bWrite.IsEnabled = !searchFlag;
+            bRead.IsEnabled = !workerRunning;
+            bWrite.IsEnabled = !workerRunning;
         }
 
         private void bFindSpeed_Click(object sender, RoutedEventArgs e)
