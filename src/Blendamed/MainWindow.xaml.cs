@@ -198,7 +198,7 @@ namespace Blendamed
             var speeds = task.Speeds;
 
             string line;
-            bool sent;
+            bool resent;
             Match match;
 
             using (var port = new SerialPort(portName))
@@ -217,7 +217,7 @@ namespace Blendamed
                     port.DiscardInBuffer();
                     lines.Clear();
                     port.BaudRate = s;
-                    sent = false;
+                    resent = false;
 
                     writeToPort(port, "set");
 
@@ -232,12 +232,12 @@ namespace Blendamed
                         try
                         {
                             line = port.ReadLine().Trim();
-                            if (!sent)
+                            if (!resent)
                             {
                                 match = m_RegExpError.Match(line);
                                 if (match.Success)
                                 {
-                                    sent = true;
+                                    resent = true;
                                     writeToPort(port, "set");
                                     continue;
                                 }
