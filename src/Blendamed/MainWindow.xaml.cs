@@ -194,14 +194,12 @@ namespace Blendamed
         {
             var worker = (BackgroundWorker)sender;
             var task = (ReadWorkerTask)e.Argument;
-            var portName = task.PortName;
-            var speeds = task.Speeds;
 
             string line;
             bool resent;
             Match match;
 
-            using (var port = new SerialPort(portName))
+            using (var port = new SerialPort(task.PortName))
             {
                 port.ReadTimeout = Properties.Settings.Default.ReadTimeout;
                 port.RtsEnable = true;
@@ -211,7 +209,7 @@ namespace Blendamed
                 var result = new ReadWorkerResult();
                 result.readTask = task;
 
-                foreach (var s in speeds)
+                foreach (var s in task.Speeds)
                 {
                     port.DiscardOutBuffer();
                     port.DiscardInBuffer();
